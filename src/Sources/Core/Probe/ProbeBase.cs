@@ -1,0 +1,13 @@
+using Brironix.ERPAnalyser.Schema;
+
+namespace Brironix.ERPAnalyser.Probe
+{
+    public abstract class ProbeBase
+    {
+        public abstract string ProbeName { get; }
+
+        public void Run(ReportAnalysis reportAnalysis) => RunInternal(reportAnalysis);
+
+        protected abstract void RunInternal(ReportAnalysis reportAnalysis);
+    }
+}
