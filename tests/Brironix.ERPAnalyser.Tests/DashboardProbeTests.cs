@@ -108,12 +108,13 @@ namespace Brironix.ERPAnalyser.Tests
         {
             AddDashboard("Orders");
             Ice("INSERT INTO DashBdChunk VALUES ('EPIC06', 'EP', '', 'Orders', 1, '<Dashboard><DashboardView/>')");
+            var standardError = Console.Error;
             var error = new StringWriter();
             Console.SetError(error);
 
             var dashboard = Dashboards().Single();
 
-            Console.SetError(new StreamWriter(Console.OpenStandardError()) { AutoFlush = true });
+            Console.SetError(standardError);
             Assert.Contains("Failed to parse XML for dashboard Orders in company EPIC06", error.ToString());
             Assert.Equal(0, dashboard.NumberOfViews);
         }
@@ -122,12 +123,13 @@ namespace Brironix.ERPAnalyser.Tests
         public void MainPrintsTheReport()
         {
             AddDashboard("Orders");
+            var standardOutput = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
 
             Program.Main();
 
-            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+            Console.SetOut(standardOutput);
             Assert.Contains("<DefinitionID>Orders</DefinitionID>", output.ToString());
         }
     }
