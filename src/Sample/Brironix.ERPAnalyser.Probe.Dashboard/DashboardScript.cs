@@ -147,35 +147,35 @@ namespace Brironix.ERPAnalyser.Probe.Scripts {
 
             foreach (var dashbd in dashboards)
 			{
-                var e = new Dashboard();
-                e.Company = dashbd.Company;
-                e.ProductID = dashbd.ProductID;
-                e.GlbCompany = dashbd.GlbCompany;
-                e.DefinitionID = dashbd.DefinitionID;
-                e.Description = dashbd.Description;
-                e.LastUpdated = dashbd.LastUpdated;
-                e.LastUpdatedBy = dashbd.LastUpdatedBy;
-                e.GlobalDB = dashbd.GlobalDB;
-                e.MobileAccess = dashbd.MobileAccess;
-                e.Updatable = false;
-                e.SysRowID = dashbd.SysRowID.ToString();
-                e.SysRevID = "0";
+                var dashboard = new Dashboard();
+                dashboard.Company = dashbd.Company;
+                dashboard.ProductID = dashbd.ProductID;
+                dashboard.GlbCompany = dashbd.GlbCompany;
+                dashboard.DefinitionID = dashbd.DefinitionID;
+                dashboard.Description = dashbd.Description;
+                dashboard.LastUpdated = dashbd.LastUpdated;
+                dashboard.LastUpdatedBy = dashbd.LastUpdatedBy;
+                dashboard.GlobalDB = dashbd.GlobalDB;
+                dashboard.MobileAccess = dashbd.MobileAccess;
+                dashboard.Updatable = false;
+                dashboard.SysRowID = dashbd.SysRowID.ToString();
+                dashboard.SysRevID = "0";
 
                 var baqs = from baq in dashboardBAQs where baq.Company == dashbd.Company && baq.ProductID == dashbd.ProductID && baq.GlbCompany == dashbd.GlbCompany && baq.DefinitionID == dashbd.DefinitionID select baq;
                 foreach (var baq in baqs)
                 {
                     if (updatableBAQIDs.Contains(Tuple.Create(baq.Company, baq.QueryID))) {
-                        e.Updatable = true;
+                        dashboard.Updatable = true;
                     }
-                    var f = new DashboardBAQ();
-                    f.Company = baq.Company;
-                    f.ProductID = baq.ProductID;
-                    f.DefinitionID = baq.DefinitionID;
-                    f.QueryID = baq.QueryID;
-                    dashBAQList.Add(f);
+                    var dashboardBAQ = new DashboardBAQ();
+                    dashboardBAQ.Company = baq.Company;
+                    dashboardBAQ.ProductID = baq.ProductID;
+                    dashboardBAQ.DefinitionID = baq.DefinitionID;
+                    dashboardBAQ.QueryID = baq.QueryID;
+                    dashBAQList.Add(dashboardBAQ);
                 }
 
-                list.Add(e);
+                list.Add(dashboard);
 
                 var assemblyName = AssemblyNameFor(dashbd);
 
@@ -191,27 +191,27 @@ namespace Brironix.ERPAnalyser.Probe.Scripts {
                     int cnt = (from menuLink in dashMenuList where menuLink.MenuID == menu.MenuID && menuLink.RunTime == bRunTime select menuLink).Count();
                     if (cnt == 0)
                     {
-                        var g = new DashboardMenuLink();
-                        g.MenuID = menu.MenuID;
-                        g.DefinitionID = dashbd.DefinitionID;
-                        g.RunTime = bRunTime;
-                        g.MenuDesc = menu.MenuDesc;
-                        g.FullMenuPathList = GetMenuFullPath(menu, menus);
-                        dashMenuList.Add(g);
+                        var dashboardMenuLink = new DashboardMenuLink();
+                        dashboardMenuLink.MenuID = menu.MenuID;
+                        dashboardMenuLink.DefinitionID = dashbd.DefinitionID;
+                        dashboardMenuLink.RunTime = bRunTime;
+                        dashboardMenuLink.MenuDesc = menu.MenuDesc;
+                        dashboardMenuLink.FullMenuPathList = GetMenuFullPath(menu, menus);
+                        dashMenuList.Add(dashboardMenuLink);
                     }
                 }
             }
 
             foreach (var chunk in dashboardChunks)
             {
-                var j = new DashboardChunk();
-                j.Chunk = chunk.Chunk;
-                j.Company = chunk.Company;
-                j.DefinitionID = chunk.DefinitionID;                
-                j.GlbCompany = chunk.GlbCompany;
-                j.ProductID = chunk.ProductID;
-                j.SeqNum = chunk.SeqNum;
-                dashChunkList.Add(j);
+                var dashboardChunk = new DashboardChunk();
+                dashboardChunk.Chunk = chunk.Chunk;
+                dashboardChunk.Company = chunk.Company;
+                dashboardChunk.DefinitionID = chunk.DefinitionID;                
+                dashboardChunk.GlbCompany = chunk.GlbCompany;
+                dashboardChunk.ProductID = chunk.ProductID;
+                dashboardChunk.SeqNum = chunk.SeqNum;
+                dashChunkList.Add(dashboardChunk);
             }
 
             return new DashboardData {
