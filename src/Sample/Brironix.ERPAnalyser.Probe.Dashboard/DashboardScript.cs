@@ -248,11 +248,9 @@ namespace Brironix.ERPAnalyser.Probe.Scripts {
 
 			return string.Format("Ice.UI.App.{0}.dll", name);
         }
-		private bool IsNum(string @string)
+		private bool IsNum(string text)
 		{
-			decimal _num;
-			
-			if (decimal.TryParse(@string, out _num))
+			if (decimal.TryParse(text, out _))
 			{
 				return true;
 			}
